@@ -419,7 +419,7 @@ namespace ObeliskialContentCompat
 
         /// <summary>Build a SpecialValueData from the legacy fields: value type + per-slot
         /// modifier + aura-curse name. Returns null when all three are empty.</summary>
-        static Cards.SpecialValueData LegacySpecialValue(JObject j, string useKey, bool global, int slot = 1, string modifierKey = null, string acKey = null)
+        static Cards.SpecialValueData LegacySpecialValue(JObject j, string useKey, bool global = false, int slot = 1, string modifierKey = null, string acKey = null)
         {
             // no value unless its use flag is true
             if (string.IsNullOrEmpty(useKey) || !Bool(j, useKey)) return null;
