@@ -2,6 +2,7 @@
 // that the plugin reads or sets by name, and an Id on the others.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Enums;
 using UnityEngine;
 
@@ -83,6 +84,7 @@ public class ItemData : ScriptableObject
     public SpecialValues DttSpecialValues1, DttSpecialValues2, HealQuantitySpecialValue;
 
     /// <summary>The value after the item's special value; the stand-in has no modifiers of its own.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetModifiedValue(int value, SpecialValues specialValues, ItemData itemData, Character target)
     {
         return value;

@@ -3,6 +3,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Cards;
 using Cards.Data;
 using Cards.Utility;
@@ -203,15 +204,15 @@ public class Globals : MonoBehaviour
         foreach (KeyValuePair<string, TraitData> trait in _TraitsSource) _Traits[trait.Key] = Instantiate(trait.Value);
     }
 
-    /// <summary>Drops the card data made for the scene being left; the stand-in keeps none.</summary>
+    /// <summary>Drops the card data made for the scene being left; the stand-in makes none.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CleanInstantiatedCardData()
     {
-        CardsDescriptionNormalized.Count();
     }
 
     /// <summary>Releases cached assets; the stand-in caches none.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReleaseCache()
     {
-        Resources.FindObjectsOfTypeAll<Sprite>();
     }
 }

@@ -95,9 +95,8 @@ public class GameManager
 
 public class TownManager : MonoBehaviour
 {
-    /// <summary>Sets up the town once its scene is loaded.</summary>
+    /// <summary>Sets up the town once its scene is loaded; the stand-in's town has nothing to set up.</summary>
     public void Start()
     {
-        gameObject.name = "Town";
     }
 }

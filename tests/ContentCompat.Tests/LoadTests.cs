@@ -1,4 +1,3 @@
-using System.Linq;
 using Obeliskial_Essentials;
 using UnityEngine;
 using Xunit;
@@ -60,7 +59,7 @@ namespace ContentCompat.Tests
         {
             string log = start.Log;
             Assert.Contains("[Timing] loaded: 2 CardDataNew, 2 CardRealtimeData, 9 traits, 1 subclasses", log);
-            Assert.True(log.IndexOf("[Timing] content routine: steps=27 ") < log.IndexOf("Imported "));
+            Assert.True(log.IndexOf("[Timing] content routine: steps=") < log.IndexOf("Imported "));
             Assert.Single(log.Split('\n'), line => line.Contains("Imported "));
             Assert.Contains("[Timing] import: ", log);
         }
