@@ -42,16 +42,21 @@ namespace ContentCompat.Tests
         }
 
         [Fact]
-        public void Rules_that_leave_the_game_values()
+        public void Description_and_item_value_rules()
         {
-            // an unknown sprite name is kept as written
+            // when the game builds a description, a known ACName becomes the id; an unknown name is kept as written
             CardDataNew card = ScriptableObject.CreateInstance<CardDataNew>();
             AuraCurseData unknown = ScriptableObject.CreateInstance<AuraCurseData>();
             unknown.ACName = "Odd Mist";
-            card.auras.auras = new List<AuraEffectData> { new AuraEffectData { Aura = unknown, Charges = 1 } };
+            card.auras.auras = new List<AuraEffectData>
+            {
+                new AuraEffectData { Aura = start.Game.GetAuraCurseData("fortify"), Charges = 2 },
+                new AuraEffectData { Aura = unknown, Charges = 1 }
+            };
             CardRealtimeData probe = new CardRealtimeData(card, "probe");
             CardDescriptionUtility.SetDescriptionNew(probe, true, null, false);
-            Assert.Equal("Apply 1 <sprite name=Odd Mist>.", probe.DescriptionNormalized);
+            Assert.Equal("Apply 2 <sprite name=fortify>. Apply 1 <sprite name=Odd Mist>.", probe.DescriptionNormalized);
+            Assert.Equal(probe.DescriptionNormalized, start.Game.CardsDescriptionNormalized["probe"]);
 
             // a special value of another kind keeps the game's value
             Assert.Equal(5, Use(Charm(SpecialValueModifierName.HealthPercent)));
