@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Cards;
-using Cards.Data;
 using Cards.Utility;
 using Enums;
 using UnityEngine;

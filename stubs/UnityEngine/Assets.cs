@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's assets and 2D parts (textures, sprites, sounds, renderers, colliders,
 // Resources), with only the members that the plugin and the game stand-in use.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
