@@ -114,8 +114,9 @@ namespace ObeliskialContentCompat
 
         /// <summary>
         /// Keys and values are names after Normalize: the JSON property on the left fills the
-        /// member on the right. For example, "AutoUnlock" fills a member normalized to
-        /// "initialunlock".
+        /// member on the right, when the type has no member under the JSON property's own name.
+        /// For example, "AutoUnlock" fills a member normalized to "initialunlock", and "Activation"
+        /// fills a trait's Activations but an item's own Activation.
         /// </summary>
         private static readonly Dictionary<string, string> Aliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -1561,7 +1562,7 @@ namespace ObeliskialContentCompat
             {
                 string name = Normalize(prop.Name);
                 string alias;
-                if (Aliases.TryGetValue(name, out alias))
+                if (!members.ContainsKey(name) && Aliases.TryGetValue(name, out alias))
                     name = alias;
                 MemberInfo m;
                 if (!members.TryGetValue(name, out m))

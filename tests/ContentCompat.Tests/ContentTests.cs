@@ -38,7 +38,7 @@ namespace ContentCompat.Tests
 
             Assert.Contains("[Warning:Obeliskial Content (Compat)] Skip trait/broken: ", start.Log);
             Assert.Contains("[SubClass] Trait0: Warden=wardenroot; ", start.Log);
-            Assert.Contains("Imported 4 items + 3 cards (new card model), 0 card failures.", start.Log);
+            Assert.Contains("Imported 5 items + 3 cards (new card model), 0 card failures.", start.Log);
             Assert.Contains("OVERRIDE subclass/warden -> warden (SubClassData) [vanilla merged]", start.DebugLog);
             Assert.Contains("FixSubClass warden: blocked=false main=true unlock=True src=warden", start.DebugLog);
         }
@@ -54,6 +54,8 @@ namespace ContentCompat.Tests
             // the JSON's singularity cards do not resolve, so the game's fifteen stay
             Assert.Equal(15, warden.CardsSingularity.Length);
             Assert.Equal("strike", warden.Cards.Single().Card.Id);
+            // an item's own Activation takes "Activation", not the trait alias Activations
+            Assert.Equal(EventActivation.BeginTurn, start.Game._ItemDataSource["frostcharm"].Activation);
         }
 
         [Fact]
