@@ -132,12 +132,13 @@ namespace ObeliskialContentCompat
         /// A member assignment deferred until every file is parsed, so a reference may name an id
         /// defined in a file read later.
         /// </summary>
-        private class PendingReference { public object Target; public MemberInfo Member; public string Id; public bool IsList; public Type WantedType; }
+        private class PendingReference { public object Target; public MemberInfo Member; public string Id; public bool IsList; public Type WantedType; public List<object> Collected; }
         /// <summary>
         /// Returned by ConvertToken in place of a value when the token is an id to look up.
-        /// Populate turns it into a PendingReference for the member.
+        /// Populate turns it into a PendingReference for the member, one for each of Ids when an
+        /// array names several; those share Collected, which gathers the list as they resolve.
         /// </summary>
-        private class PendingMarker { public string Id; public bool IsList; public Type WantedType; }
+        private class PendingMarker { public string Id; public bool IsList; public Type WantedType; public List<string> Ids; public List<object> Collected; }
 
         // Embedded items given inline as JSON: parsed once per JSON string, shared by every
         // reference to the same JSON.
@@ -1575,7 +1576,8 @@ namespace ObeliskialContentCompat
                     if (marker != null)
                     {
                         // The member keeps its default until ResolvePending assigns it.
-                        Pending.Add(new PendingReference { Target = target, Member = m, Id = marker.Id, IsList = marker.IsList, WantedType = marker.WantedType });
+                        foreach (string id in marker.Ids ?? new List<string> { marker.Id })
+                            Pending.Add(new PendingReference { Target = target, Member = m, Id = id, IsList = marker.IsList, WantedType = marker.WantedType, Collected = marker.Collected });
                         continue;
                     }
                     // A null conversion leaves the member's current value.
@@ -1593,7 +1595,7 @@ namespace ObeliskialContentCompat
             if (targetType == typeof(string)) return token.ToString();
             // Enum names match case-insensitively, and Enum.Parse also accepts a numeric string.
             if (targetType.IsEnum) return Enum.Parse(targetType, token.ToString(), true);
-            if (targetType == typeof(int) || targetType == typeof(short) || targetType == typeof(byte)) return Convert.ToInt32(token.ToObject<object>());
+            if (targetType == typeof(int) || targetType == typeof(short) || targetType == typeof(byte)) return Convert.ChangeType(token.ToObject<object>(), targetType);
             if (targetType == typeof(float)) return Convert.ToSingle(token.ToObject<object>());
             if (targetType == typeof(double)) return Convert.ToDouble(token.ToObject<object>());
             if (targetType == typeof(bool)) return Convert.ToBoolean(token.ToObject<object>());
@@ -1629,13 +1631,16 @@ namespace ObeliskialContentCompat
                 }
 
                 System.Collections.IList list = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elemType));
+                List<string> ids = new List<string>();
                 foreach (JToken child in arr)
                 {
                     object childValue = ConvertToken(child, elemType);
                     PendingMarker cp = childValue as PendingMarker;
-                    if (cp != null) return cp;
-                    if (childValue != null) list.Add(childValue);
+                    if (cp != null) ids.Add(cp.Id);
+                    else if (childValue != null) list.Add(childValue);
                 }
+                // Ids make the whole member pending; the elements already converted come first.
+                if (ids.Count > 0) return new PendingMarker { IsList = true, WantedType = elemType, Ids = ids, Collected = list.Cast<object>().ToList() };
                 if (targetType.IsArray)
                 {
                     Array arr2 = Array.CreateInstance(elemType, list.Count);
@@ -1718,8 +1723,8 @@ namespace ObeliskialContentCompat
                         if (!r.WantedType.IsInstanceOfType(resolved)) continue;
                     }
                     Type memberType = GetMemberType(r.Member);
-                    // Scalar members get the object directly; collection members are rebuilt from
-                    // scratch below.
+                    // Scalar members get the object directly; collection members are rebuilt below
+                    // from what their references have gathered so far.
                     if (!r.IsList && !(memberType.IsArray) && !(memberType.IsGenericType && memberType.GetGenericTypeDefinition() == typeof(List<>)))
                     {
                         SetMember(r.Member, r.Target, resolved);
@@ -1727,7 +1732,7 @@ namespace ObeliskialContentCompat
                     }
                     Type elemType = memberType.IsArray ? memberType.GetElementType() : memberType.GetGenericArguments().FirstOrDefault();
                     if (elemType == null) continue;
-                    List<object> targets = new List<object>();
+                    List<object> targets = r.Collected ?? new List<object>();
                     System.Collections.IEnumerable resolvedEnum = resolved as System.Collections.IEnumerable;
                     if (resolvedEnum != null && !(resolved is string))
                     {

@@ -20,6 +20,8 @@ namespace ContentCompat.Tests
             Assert.Equal("Stalwart", stalwart.TraitName);
             Assert.Same(g._CardsSource["strike"], stalwart.TraitCard);
             Assert.Same(g._KeyNotes["bulwark"], Assert.Single(stalwart.KeyNotes));
+            // an array of several ids keeps every one
+            Assert.Equal(new[] { g._KeyNotes["bulwark"], g._KeyNotes["stoneward"] }, g._TraitsSource["warden1a"].KeyNotes);
             Assert.Equal(new[] { EventActivation.BeginTurn }, stalwart.Activations);
             Assert.NotSame(stalwart, g._Traits["stalwart"]);
             Assert.Equal("Stalwart", g._Traits["stalwart"].TraitName);
@@ -38,7 +40,7 @@ namespace ContentCompat.Tests
 
             Assert.Contains("[Warning:Obeliskial Content (Compat)] Skip trait/broken: ", start.Log);
             Assert.Contains("[SubClass] Trait0: Warden=wardenroot; ", start.Log);
-            Assert.Contains("Imported 5 items + 3 cards (new card model), 0 card failures.", start.Log);
+            Assert.Contains("Imported 6 items + 3 cards (new card model), 0 card failures.", start.Log);
             Assert.Contains("OVERRIDE subclass/warden -> warden (SubClassData) [vanilla merged]", start.DebugLog);
             Assert.Contains("FixSubClass warden: blocked=false main=true unlock=True src=warden", start.DebugLog);
         }
