@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx;
 using BepInEx.Logging;
 using UnityEngine;
 using Newtonsoft.Json.Linq;
