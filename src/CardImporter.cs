@@ -19,7 +19,7 @@ namespace ObeliskialContentCompat
     /// </summary>
     internal static class CardImporter
     {
-        internal static BepInEx.Logging.ManualLogSource Log;
+        internal static ManualLogSource Log;
 
         /// <summary>Resolve a card/item/NPC reference by stable id -> live game object.</summary>
         internal static Func<string, Type, object> FindReference;
@@ -613,8 +613,7 @@ namespace ObeliskialContentCompat
             if (string.IsNullOrEmpty(v) || (v == "None" && !HasEnumMember(FindField(t.GetType(), f)?.FieldType, v))) return;
             var field = FindField(t.GetType(), f);
             if (field == null || !field.FieldType.IsEnum) return;
-            var enumType = field.FieldType;
-            object parsed = ParseEnumAny(enumType, v);
+            object parsed = ParseEnumAny(field.FieldType, v);
             if (parsed != null) SetRaw(t, f, parsed);
         }
 

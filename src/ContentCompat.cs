@@ -813,8 +813,7 @@ namespace ObeliskialContentCompat
             CardImporter.GetAuraCurse = delegate(string id)
             {
                 if (string.IsNullOrEmpty(id)) return null;
-                object m = MapFind(id, typeof(AuraCurseData));
-                AuraCurseData ac = m as AuraCurseData;
+                AuraCurseData ac = MapFind(id, typeof(AuraCurseData)) as AuraCurseData;
                 if (ac != null) return ac;
                 try { return g == null ? null : g.GetAuraCurseData(id); } catch { return null; }
             };
@@ -974,8 +973,7 @@ namespace ObeliskialContentCompat
                 {
                     FieldInfo field = typeof(Globals).GetField(entry.Value, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
                     if (field == null) continue;
-                    object value = field.GetValue(g);
-                    IDictionary dict = value as IDictionary;
+                    IDictionary dict = field.GetValue(g) as IDictionary;
                     if (dict == null) continue;
                     foreach (DictionaryEntry de in dict)
                         if (de.Value != null && de.Key != null) MapAdd(NormalizeId(de.Key.ToString()), de.Value);
@@ -990,8 +988,7 @@ namespace ObeliskialContentCompat
                 {
                     FieldInfo field = typeof(Globals).GetField(fieldName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
                     if (field == null) continue;
-                    object value = field.GetValue(g);
-                    IDictionary dict = value as IDictionary;
+                    IDictionary dict = field.GetValue(g) as IDictionary;
                     if (dict == null) continue;
                     foreach (DictionaryEntry de in dict)
                         if (de.Value != null && de.Key != null) MapAdd(NormalizeId(de.Key.ToString()), de.Value);
@@ -1134,7 +1131,7 @@ namespace ObeliskialContentCompat
                     if (txt.Length > 400) txt = txt.Substring(0, 400) + "...";
                     Dbg("NEW DESC " + crd.Id + ": dmg=" + (crd.DamageOriginal == null ? -1 : crd.DamageOriginal.Count) +
                         " auras=" + (crd.Auras == null || crd.Auras.Auras == null ? -1 : crd.Auras.Auras.Count) +
-                        " draw=" + (crd.DrawCard) + " add=" + (crd.AddCard) + " text='" + txt.Replace("\n", " ") + "'");
+                        " draw=" + crd.DrawCard + " add=" + crd.AddCard + " text='" + txt.Replace("\n", " ") + "'");
                 }
             }
             catch (Exception ex)
@@ -1554,7 +1551,7 @@ namespace ObeliskialContentCompat
             {
                 // Members are matched by their Normalize name. When two members normalize alike,
                 // the one later in GetMembers order is used.
-                if ((m is FieldInfo) || (m is PropertyInfo p && p.CanWrite))
+                if (m is FieldInfo || (m is PropertyInfo p && p.CanWrite))
                     members[Normalize(m.Name)] = m;
             }
 
@@ -1599,7 +1596,7 @@ namespace ObeliskialContentCompat
             if (targetType == typeof(double)) return Convert.ToDouble(token.ToObject<object>());
             if (targetType == typeof(bool)) return Convert.ToBoolean(token.ToObject<object>());
 
-            if (typeof(System.Collections.IEnumerable).IsAssignableFrom(targetType) && targetType != typeof(string))
+            if (typeof(IEnumerable).IsAssignableFrom(targetType) && targetType != typeof(string))
             {
                 Type elemType = targetType.IsArray ? targetType.GetElementType() : targetType.GetGenericArguments().FirstOrDefault();
                 JArray arr = token as JArray;
@@ -1622,14 +1619,14 @@ namespace ObeliskialContentCompat
                         return new PendingMarker { Id = token.ToString(), IsList = true, WantedType = elemType };
                     if (elemType != null && elemType.IsEnum)
                     {
-                        System.Collections.IList listEnum = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elemType));
+                        IList listEnum = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elemType));
                         listEnum.Add(Enum.Parse(elemType, token.ToString(), true));
                         return listEnum;
                     }
                     return null;
                 }
 
-                System.Collections.IList list = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elemType));
+                IList list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elemType));
                 List<string> ids = new List<string>();
                 foreach (JToken child in arr)
                 {
@@ -1724,7 +1721,7 @@ namespace ObeliskialContentCompat
                     Type memberType = GetMemberType(r.Member);
                     // Scalar members get the object directly; collection members are rebuilt below
                     // from what their references have gathered so far.
-                    if (!r.IsList && !(memberType.IsArray) && !(memberType.IsGenericType && memberType.GetGenericTypeDefinition() == typeof(List<>)))
+                    if (!r.IsList && !memberType.IsArray && !(memberType.IsGenericType && memberType.GetGenericTypeDefinition() == typeof(List<>)))
                     {
                         SetMember(r.Member, r.Target, resolved);
                         continue;
@@ -1732,7 +1729,7 @@ namespace ObeliskialContentCompat
                     Type elemType = memberType.IsArray ? memberType.GetElementType() : memberType.GetGenericArguments().FirstOrDefault();
                     if (elemType == null) continue;
                     List<object> targets = r.Collected ?? new List<object>();
-                    System.Collections.IEnumerable resolvedEnum = resolved as System.Collections.IEnumerable;
+                    IEnumerable resolvedEnum = resolved as IEnumerable;
                     if (resolvedEnum != null && !(resolved is string))
                     {
                         foreach (object o in resolvedEnum)
@@ -1749,7 +1746,7 @@ namespace ObeliskialContentCompat
                     }
                     else
                     {
-                        System.Collections.IList list = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elemType));
+                        IList list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elemType));
                         foreach (object t in targets) list.Add(t);
                         SetMember(r.Member, r.Target, list);
                     }
@@ -2222,9 +2219,8 @@ namespace ObeliskialContentCompat
             {
                 try
                 {
-                    object fo = MapFind(kv.Key, typeof(CardDataNew));
-                    object ro = MapFind(kv.Value, typeof(CardDataNew));
-                    CardDataNew from = fo as CardDataNew, rareCard = ro as CardDataNew;
+                    CardDataNew from = MapFind(kv.Key, typeof(CardDataNew)) as CardDataNew;
+                    CardDataNew rareCard = MapFind(kv.Value, typeof(CardDataNew)) as CardDataNew;
                     if (from == null || rareCard == null) continue;
                     // upgrade and upgradesToRare are private field names on the game's types. The
                     // link is set only when the field type accepts the card.
@@ -2245,8 +2241,7 @@ namespace ObeliskialContentCompat
             {
                 try
                 {
-                    object fro = MapFind(kv.Key, typeof(CardDataNew));
-                    CardDataNew frm = fro as CardDataNew;
+                    CardDataNew frm = MapFind(kv.Key, typeof(CardDataNew)) as CardDataNew;
                     if (frm == null) continue;
                     FieldInfo eM = FindFieldShallow(frm.GetType(), "cardManagement");
                     object mg = eM == null ? null : eM.GetValue(frm);
@@ -2257,8 +2252,7 @@ namespace ObeliskialContentCompat
                     // listLinked counts only lists where every id resolved.
                     foreach (string id in kv.Value)
                     {
-                        object o = MapFind(id, typeof(CardDataNew));
-                        CardDataNew c = o as CardDataNew;
+                        CardDataNew c = MapFind(id, typeof(CardDataNew)) as CardDataNew;
                         if (c != null) lst.Add(c);
                     }
                     CardDataNew[] arr = lst.ToArray();
@@ -2292,10 +2286,8 @@ namespace ObeliskialContentCompat
             {
                 FieldInfo fSrc = typeof(Globals).GetField("_CardsSource", BindingFlags.Instance | BindingFlags.NonPublic);
                 FieldInfo fRt = typeof(Globals).GetField("_Cards", BindingFlags.Instance | BindingFlags.NonPublic);
-                object srcO = fSrc == null ? null : fSrc.GetValue(g);
-                object rtO = fRt == null ? null : fRt.GetValue(g);
-                IDictionary src = srcO as IDictionary;
-                IDictionary rt = rtO as IDictionary;
+                IDictionary src = fSrc == null ? null : fSrc.GetValue(g) as IDictionary;
+                IDictionary rt = fRt == null ? null : fRt.GetValue(g) as IDictionary;
                 if (src == null || rt == null) { Dbg("InjectCards: source/runtime dict missing"); return; }
 
                 int added = 0, replaced = 0;
@@ -2406,8 +2398,7 @@ namespace ObeliskialContentCompat
                 {
                     FieldInfo f = FindFieldShallow(card.GetType(), cname);
                     if (f == null || f.GetValue(card) != null) continue;
-                    object fresh = Activator.CreateInstance(f.FieldType);
-                    f.SetValue(card, fresh);
+                    f.SetValue(card, Activator.CreateInstance(f.FieldType));
                 }
                 catch { }
             }
