@@ -1049,7 +1049,7 @@ namespace ObeliskialContentCompat
                     {
                         CardDataNew cn = e.Value as CardDataNew;
                         if (cn == null) continue;
-                        FieldInfo fd = FindFieldShallow(cn.GetType(), "description");
+                        FieldInfo fd = FindField(cn.GetType(), "description");
                         DescriptionData dd = fd == null ? null : fd.GetValue(cn) as DescriptionData;
                         if (dd != null && dd.Sprite != null)
                         {
@@ -1148,7 +1148,7 @@ namespace ObeliskialContentCompat
             CurseNameToId.Clear();
             try
             {
-                FieldInfo fc = FindFieldShallow(typeof(Globals), "_AurasCurses");
+                FieldInfo fc = FindField(typeof(Globals), "_AurasCurses");
                 IDictionary dAC = fc == null ? null : fc.GetValue(g) as IDictionary;
                 if (dAC != null)
                     foreach (DictionaryEntry e in dAC)
@@ -1524,7 +1524,7 @@ namespace ObeliskialContentCompat
 
             foreach (MemberInfo m in type.GetMembers(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
             {
-                if (!(m is FieldInfo) && !(m is PropertyInfo confirm && confirm.CanWrite))
+                if (!(m is FieldInfo) && !(m is PropertyInfo p && p.CanWrite))
                     continue;
                 if (provided.Contains(Normalize(m.Name)))
                     continue;
@@ -2021,12 +2021,12 @@ namespace ObeliskialContentCompat
         // not-upgraded card lists.
         private static void RegisterCardCategories(Globals g, List<KeyValuePair<string, CardDataNew>> builtCards, IDictionary rt)
         {
-            FieldInfo fClass = FindFieldShallow(typeof(Globals), "_CardListByClass");
-            FieldInfo fType = FindFieldShallow(typeof(Globals), "_CardListByType");
-            FieldInfo fNotUpC = FindFieldShallow(typeof(Globals), "_CardListNotUpgradedByClass");
-            FieldInfo fByCT = FindFieldShallow(typeof(Globals), "_CardListByClassType");
-            FieldInfo fCost = FindFieldShallow(typeof(Globals), "_CardEnergyCost");
-            FieldInfo fNotUp = FindFieldShallow(typeof(Globals), "_CardListNotUpgraded");
+            FieldInfo fClass = FindField(typeof(Globals), "_CardListByClass");
+            FieldInfo fType = FindField(typeof(Globals), "_CardListByType");
+            FieldInfo fNotUpC = FindField(typeof(Globals), "_CardListNotUpgradedByClass");
+            FieldInfo fByCT = FindField(typeof(Globals), "_CardListByClassType");
+            FieldInfo fCost = FindField(typeof(Globals), "_CardEnergyCost");
+            FieldInfo fNotUp = FindField(typeof(Globals), "_CardListNotUpgraded");
             IDictionary byClass = fClass == null ? null : fClass.GetValue(g) as IDictionary;
             IDictionary byType = fType == null ? null : fType.GetValue(g) as IDictionary;
             IDictionary notUpC = fNotUpC == null ? null : fNotUpC.GetValue(g) as IDictionary;
@@ -2224,12 +2224,12 @@ namespace ObeliskialContentCompat
                     if (from == null || rareCard == null) continue;
                     // upgrade and upgradesToRare are private field names on the game's types. The
                     // link is set only when the field type accepts the card.
-                    FieldInfo eUp = FindFieldShallow(from.GetType(), "upgrade");
-                    object up = eUp == null ? null : eUp.GetValue(from);
-                    FieldInfo eRare = up == null ? null : FindFieldShallow(up.GetType(), "upgradesToRare");
-                    if (eRare != null && eRare.FieldType.IsInstanceOfType(rareCard))
+                    FieldInfo fUp = FindField(from.GetType(), "upgrade");
+                    object up = fUp == null ? null : fUp.GetValue(from);
+                    FieldInfo fRare = up == null ? null : FindField(up.GetType(), "upgradesToRare");
+                    if (fRare != null && fRare.FieldType.IsInstanceOfType(rareCard))
                     {
-                        eRare.SetValue(up, rareCard);
+                        fRare.SetValue(up, rareCard);
                         rare++;
                     }
                 }
@@ -2243,10 +2243,10 @@ namespace ObeliskialContentCompat
                 {
                     CardDataNew frm = MapFind(kv.Key, typeof(CardDataNew)) as CardDataNew;
                     if (frm == null) continue;
-                    FieldInfo eM = FindFieldShallow(frm.GetType(), "cardManagement");
-                    object mg = eM == null ? null : eM.GetValue(frm);
-                    FieldInfo eL = mg == null ? null : FindFieldShallow(mg.GetType(), "addCardList");
-                    if (eL == null) continue;
+                    FieldInfo fM = FindField(frm.GetType(), "cardManagement");
+                    object mg = fM == null ? null : fM.GetValue(frm);
+                    FieldInfo fL = mg == null ? null : FindField(mg.GetType(), "addCardList");
+                    if (fL == null) continue;
                     List<CardDataNew> lst = new List<CardDataNew>();
                     // Ids that do not resolve are dropped and the shorter array is still assigned.
                     // listLinked counts only lists where every id resolved.
@@ -2256,7 +2256,7 @@ namespace ObeliskialContentCompat
                         if (c != null) lst.Add(c);
                     }
                     CardDataNew[] arr = lst.ToArray();
-                    if (eL.FieldType.IsInstanceOfType(arr)) eL.SetValue(mg, arr);
+                    if (fL.FieldType.IsInstanceOfType(arr)) fL.SetValue(mg, arr);
                     if (lst.Count == kv.Value.Length) listLinked++;
                     Dbg("AddCardList " + kv.Key + ": linked " + lst.Count + "/" + kv.Value.Length + " [" + string.Join(",", kv.Value) + "]");
                 }
@@ -2265,7 +2265,7 @@ namespace ObeliskialContentCompat
             Dbg("ResolveCardReferences: linked " + rare + "/" + CardImporter.PendingRareLinks.Count + " upgradesToRare, " + listLinked + "/" + CardImporter.PendingAddCardLists.Count + " addCardList");
         }
 
-        private static FieldInfo FindFieldShallow(Type t, string name)
+        private static FieldInfo FindField(Type t, string name)
         {
             // Walks up the base types because GetField with NonPublic does not return private
             // fields declared on a base class.
@@ -2396,7 +2396,7 @@ namespace ObeliskialContentCompat
             {
                 try
                 {
-                    FieldInfo f = FindFieldShallow(card.GetType(), cname);
+                    FieldInfo f = FindField(card.GetType(), cname);
                     if (f == null || f.GetValue(card) != null) continue;
                     f.SetValue(card, Activator.CreateInstance(f.FieldType));
                 }
@@ -2404,11 +2404,11 @@ namespace ObeliskialContentCompat
             }
             try
             {
-                FieldInfo fM = FindFieldShallow(card.GetType(), "cardManagement");
+                FieldInfo fM = FindField(card.GetType(), "cardManagement");
                 object mg = fM == null ? null : fM.GetValue(card);
                 if (mg != null)
                 {
-                    FieldInfo fA = FindFieldShallow(mg.GetType(), "addCardList");
+                    FieldInfo fA = FindField(mg.GetType(), "addCardList");
                     // A null add-card list becomes an empty array.
                     if (fA != null && fA.GetValue(mg) == null) fA.SetValue(mg, new CardDataNew[0]);
                 }
@@ -2416,13 +2416,13 @@ namespace ObeliskialContentCompat
             catch { }
             try
             {
-                FieldInfo fD = FindFieldShallow(card.GetType(), "description");
+                FieldInfo fD = FindField(card.GetType(), "description");
                 object dd = fD == null ? null : fD.GetValue(card);
                 if (dd != null)
                 {
                     foreach (string argName in new[] { "preDescriptionArgs", "descriptionArgs", "postDescriptionArgs" })
                     {
-                        FieldInfo fa = FindFieldShallow(dd.GetType(), argName);
+                        FieldInfo fa = FindField(dd.GetType(), argName);
                         // Null description argument arrays become empty ones.
                         if (fa != null && fa.GetValue(dd) == null) fa.SetValue(dd, new string[0]);
                     }
