@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ContentCompat.Tests
 {
-    /// <summary>Jobs 5 and 6: card JSON as new cards and patches, linked, listed, with inline items.</summary>
+    /// <summary>Card JSON as new cards and patches, linked, listed, with inline items.</summary>
     [Collection("start")]
     public class CardTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ContentCompat.Tests
 {
-    /// <summary>Jobs 2, 3 and 4: non-card JSON built, merged and written into the game; the subclass rules.</summary>
+    /// <summary>Non-card JSON built, merged and written into the game; the subclass rules.</summary>
     [Collection("start")]
     public class ContentTests
     {

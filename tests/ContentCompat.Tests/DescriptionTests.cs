@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ContentCompat.Tests
 {
-    /// <summary>Jobs 11 and 12: description fixes and the enchantment's X from the target's charges.</summary>
+    /// <summary>Description fixes and the enchantment's X from the target's charges.</summary>
     [Collection("start")]
     public class DescriptionTests
     {

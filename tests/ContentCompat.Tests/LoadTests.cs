@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ContentCompat.Tests
 {
-    /// <summary>Jobs 1, 14 and 15: the load, the timing logs and the debug log.</summary>
+    /// <summary>The load, the timing logs and the debug log.</summary>
     [Collection("start")]
     public class LoadTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ContentCompat.Tests
 {
-    /// <summary>Jobs 7 and 8: sprites and sounds by name, object retextures.</summary>
+    /// <summary>Sprites and sounds by name, object retextures.</summary>
     [Collection("start")]
     public class SpriteTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ContentCompat.Tests
 {
-    /// <summary>Jobs 9, 10 and 13: trait translations, the trait hover and popup handlers, the Trait0 migration.</summary>
+    /// <summary>Trait translations, the trait hover and popup handlers, the Trait0 migration.</summary>
     [Collection("start")]
     public class TraitTests
     {
