@@ -32,7 +32,7 @@ namespace ContentCompat.Tests
         {
             Assert.Equal("Root of Stone", start.Game._TraitsSource["wardenroot"].TraitName);
             Assert.Equal("Root of Stone", start.Game._Traits["wardenroot"].TraitName);
-            TraitRollOver row = RollOver(out BoxCollider2D collider);
+            TraitRollOver row = RollOver(out _);
             row.SetTrait("wardenroot", 0);
             row.OnMouseEnter();
             Assert.StartsWith("Root of Stone: Start with 3 Stone Skin.", PopupManager.Instance.Text);
